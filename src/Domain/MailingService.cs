@@ -105,9 +105,9 @@ namespace VallaLio.Business.Mailing.Domain.MailingContext
 
         public MailCampaign DeactivateCampaign(int campaignId) => Update<MailCampaign>(campaignId, c => c.DeactivatedDate = DateTimeOffset.Now);
 
+        /// <summary>Saves the changes made to a campaign of this unit of work.</summary>
         public MailCampaign UpdateCampaign(MailCampaign campaign)
         {
-            ctx.Set<MailCampaign>().Update(campaign);
             ctx.SaveChanges();
             return campaign;
         }
