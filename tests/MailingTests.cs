@@ -19,6 +19,7 @@ namespace VallaLio.Business.Mailing.Tests
     {
         private const string Ann = "[{\"AttributeCode\":\"name\",\"Value\":\"Ann\"}]";
         private readonly string db = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+        private string Connection => $"Data Source={db};Pooling=False";
         private readonly SimpleSmtpServer smtp = Configuration.Configure().WithAddress(IPAddress.Loopback).WithRandomPort().Build();
         private readonly MailingSenderApplicationService sender = new MailingSenderApplicationService();
         private readonly MailingApplicationService app;
@@ -36,7 +37,7 @@ namespace VallaLio.Business.Mailing.Tests
         }
 
         /// <summary>A new service over a new context on the test's file, to read back what was saved.</summary>
-        private MailingApplicationService Open() => new MailingApplicationService { MailingCtx = new MailingContext($"Data Source={db};Pooling=False") };
+        private MailingApplicationService Open() => new MailingApplicationService { MailingCtx = new MailingContext(Connection) };
 
         private MailContactDto Contact(string to, string data = null) => new MailContactDto { To = to, AppCode = "app", ContactData = data };
 
@@ -45,7 +46,7 @@ namespace VallaLio.Business.Mailing.Tests
 
         private string[] LogCodes(int deliveryId)
         {
-            using var ctx = new MailingContext($"Data Source={db};Pooling=False");
+            using var ctx = new MailingContext(Connection);
             return ctx.Set<MailDeliveryLog>().Where(l => l.MailDeliveryId == deliveryId).Select(l => l.LogCode + ":" + l.Data).ToArray();
         }
 
