@@ -70,14 +70,14 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
                 }
             }
 
-            if (cc != null)
+            if (cc != null && cc.Count > 0)
             {
                 // The collection is joined into one comma-separated string, because
                 // MailAddressCollection.Add parses a comma-separated list.
                 msg.CC.Add(String.Join(",", cc));
             }
 
-            if (bcc != null)
+            if (bcc != null && bcc.Count > 0)
             {
                 msg.Bcc.Add(String.Join(",", bcc));
             }
@@ -132,12 +132,12 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
             };
 
             //Add the CC and BCC if it is provided.
-            if (cc != null)
+            if (cc != null && cc.Count > 0)
             {
                 msg.CC.Add(String.Join(",", cc));
             }
 
-            if (bcc != null)
+            if (bcc != null && bcc.Count > 0)
             {
                 msg.Bcc.Add(String.Join(",", bcc));
             }

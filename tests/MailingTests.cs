@@ -221,6 +221,9 @@ namespace VallaLio.Business.Mailing.Tests
             Assert.Contains("<b>Hello</b>", mail.Data);
             Assert.Contains(Path.GetFileName(file), mail.Data);
             Assert.Throws<Exception>(() => new MailingSenderApplicationService().SendHtmlEmail("S", "B"));
+            // Empty cc and bcc lists mean none.
+            sender.SendHtmlEmail("No copies", "<b>Hello</b>", cc: new string[0], bcc: new string[0]);
+            Assert.Equal(2, smtp.ReceivedEmailCount);
         }
 
         [Fact]
@@ -233,6 +236,8 @@ namespace VallaLio.Business.Mailing.Tests
             Assert.Equal("me@example.com", mail.FromAddress.Address);
             Assert.Contains("text/plain", mail.Data);
             Assert.Contains("Hello plain", mail.Data);
+            sender.SendPlainEmail("No copies", "Hello plain", cc: new string[0], bcc: new string[0]);
+            Assert.Equal(2, smtp.ReceivedEmailCount);
         }
     }
 }
