@@ -41,9 +41,8 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
         {
             ThrowIfNotInitialized();
 
-            // A null list falls back to the default recipient, but an empty list does not, and
-            // joining it gives an empty address string.
-            to = to ?? new[] { defaultEmailTo };
+            // A null or empty list falls back to the default recipient.
+            to = to != null && to.Count > 0 ? to : new[] { defaultEmailTo };
             from = from ?? defaultEmailFrom;
 
             MailMessage msg = new MailMessage(from, String.Join(",", to))
@@ -122,7 +121,7 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
         {
             ThrowIfNotInitialized();
 
-            to = to ?? new[] { defaultEmailTo };
+            to = to != null && to.Count > 0 ? to : new[] { defaultEmailTo };
             from = from ?? defaultEmailFrom;
 
             MailMessage msg = new MailMessage(from, String.Join(",",to))
