@@ -215,7 +215,7 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
 
         public ICollection<MailCampaignDto> SendPendingCampaigns(IMailSender sender)
         {
-            var process = Logg.BeginProcess($"SendDeliveries");
+            var process = Logg.BeginProcess("SendDeliveries");
             var svc = new Domain.MailingContext.MailingService(GetContext());
             ICollection<MailCampaign> campaigns = svc.GetPendingCampaigns();
 
@@ -262,7 +262,7 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
         private static void SendDeliveries(IMailSender sender, Domain.MailingContext.MailingService svc, List<MailDelivery> pendingDeliveries)
         {
             // A null list logs a null total and skips sending.
-            var processLog = Logg.BeginProcess($"SendDeliveries", new Dictionary<string, string> { { "TotalPendingDeliveries", pendingDeliveries?.Count().ToString() ?? null } });
+            var processLog = Logg.BeginProcess("SendDeliveries", new Dictionary<string, string> { { "TotalPendingDeliveries", pendingDeliveries?.Count.ToString() } });
             if (pendingDeliveries != null && pendingDeliveries.Count > 0)
             {
 
