@@ -94,7 +94,7 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
                             msg.Attachments.Add(new Attachment(att));
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception) { }
                 }
             }
 
@@ -152,7 +152,7 @@ namespace VallaLio.Business.Mailing.Service.MailingContext
                             msg.Attachments.Add(new Attachment(att));
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception) { }
                 }
             }
 
